@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace SolvoZa
+{
+	/// <summary>
+	/// Used with Distinct to drop repeated entries for the same assembly full name.
+	/// </summary>
+	internal class AssemblyDescriptionEqualityComparer : IEqualityComparer<AssemblyDescription>
+	{
+		public bool Equals(AssemblyDescription x, AssemblyDescription y)
+		{
+			return x.FullName.GetHashCode() == y.FullName.GetHashCode();
+		}
+
+		public int GetHashCode(AssemblyDescription obj)
+		{
+			return obj.FullName.GetHashCode();
+		}
+	}
+}
