@@ -16,7 +16,7 @@ namespace SolvoZa
 		private static Dictionary<string, string> _embeddedAssembliesCopyright = new Dictionary<string, string>
 		{
 			{ "Mono.Cecil, Version=0.9.6.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", "Copyright © 2008 - 2015 Jb Evain" },
-			{ "ICSharpCode.SharpZipLib, Version=0.86.0.518, Culture=neutral, PublicKeyToken=1b03e6acf1164f73", "Copyright 2001-2010 Mike Krueger, John Reilly" }
+			{ "ICSharpCode.SharpZipLib, Version=1.3.2.10, Culture=neutral, PublicKeyToken=1b03e6acf1164f73", "Copyright © 2000-2021 SharpZipLib Contributors" }
 		};
 
 		public string FullName { get; set; }

@@ -22,8 +22,9 @@ namespace SolvoZa
 	{
 		private static SplashForm _splash = null;
 		private static AboutBox _aboutBox;
-		private static WpfAboutBox _wpfAboutBox;
-		private static WpfExceptionWindow _exceptionWindow;
+		// Typed object: Mono loads the type of every field, and WPF may be absent.
+		private static object _wpfAboutBox;
+		private static object _exceptionWindow;
 		private static System.Timers.Timer _exceptionRepeatTimer;
 		private static bool _exceptionThrown; // для того, чтобы в случае возникновения ошибки в EXCEPTION_FORM предоставть пользователю возможность продолжения работы и не завершать все приложение
 		private static List<int> _assemblyResolveAppDomainIds;
@@ -176,6 +177,7 @@ namespace SolvoZa
 			// while the main form is built. The UI culture is copied so its text matches.
 			var culture = Thread.CurrentThread.CurrentUICulture;
 
+			var shown = new ManualResetEvent(false);
 			var thread = new Thread(() =>
 			{
 				Thread.CurrentThread.CurrentUICulture = culture;
@@ -183,11 +185,14 @@ namespace SolvoZa
 				Application.SetCompatibleTextRenderingDefault(false);
 
 				_splash = new SplashForm();
+				_splash.Shown += (s, e) => shown.Set();
 				Application.Run(_splash);
 			});
 
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
+			// The caller builds its forms only after the splash is shown.
+			shown.WaitOne();
 		}
 
 		/// <summary>
@@ -252,19 +257,20 @@ namespace SolvoZa
 			// One window is created and then reused on later calls.
 			if (_wpfAboutBox == null)
 				_wpfAboutBox = new WpfAboutBox();
+			var aboutBox = (WpfAboutBox)_wpfAboutBox;
 
 			if (owner != null)
 			{
 				var ownerHelper = new WindowInteropHelper(owner);
-				var helper = new WindowInteropHelper(_wpfAboutBox);
+				var helper = new WindowInteropHelper(aboutBox);
 				// The owner is set through native handles, so the dialog stays above the given
 				// window.
 				helper.Owner = ownerHelper.Handle;
 			}
 
-			_wpfAboutBox.ShowDialog();
+			aboutBox.ShowDialog();
 			// ShowDialog blocks; the update choice made in the dialog is acted on after it closes.
-			StartUpdate(_wpfAboutBox.UpdateRequest);
+			StartUpdate(aboutBox.UpdateRequest);
 		}
 
 		public static void ShowAboutBox()
@@ -325,7 +331,7 @@ namespace SolvoZa
 			{
 				return Assembly.Load(EmbeddedResource.GetBytesDeflated("Mono.Cecil.deflated"));
 			}
-			if (e.Name == "ICSharpCode.SharpZipLib, Version=0.86.0.518, Culture=neutral, PublicKeyToken=1b03e6acf1164f73")
+			if (e.Name == "ICSharpCode.SharpZipLib, Version=1.3.2.10, Culture=neutral, PublicKeyToken=1b03e6acf1164f73")
 			{
 				return Assembly.Load(EmbeddedResource.GetBytesDeflated("ICSharpCode.SharpZipLib.deflated"));
 			}
@@ -422,10 +428,11 @@ namespace SolvoZa
 				return;
 			}
 
-			_exceptionWindow = new WpfExceptionWindow { Exception = exception };
-			_exceptionWindow.ShowDialog();
+			var exceptionWindow = new WpfExceptionWindow { Exception = exception };
+			_exceptionWindow = exceptionWindow;
+			exceptionWindow.ShowDialog();
 
-			if (_exceptionWindow.Restart)
+			if (exceptionWindow.Restart)
 			{
 				Restart();
 			}

@@ -13,6 +13,11 @@ namespace SolvoZa.Update {
         static string[] _deletedFiles;
         static string _updateUnpackDirectory;
 
+        // Entry point of the updater executable that UpdateService.ReplaceFiles writes.
+        internal static void Main(string[] args) {
+            Update(args.FirstOrDefault());
+        }
+
         public static void Update(string detailsPath) {
             if (string.IsNullOrEmpty(detailsPath))
                 throw new ArgumentException(Localization.UpdaterDetailsPathMustBeDefined);

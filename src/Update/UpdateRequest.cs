@@ -1,0 +1,7 @@
+namespace SolvoZa.Update {
+    public enum UpdateRequest {
+        None,
+        Immediate,
+        Delayed
+    }
+}

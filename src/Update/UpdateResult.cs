@@ -1,0 +1,7 @@
+namespace SolvoZa.Update {
+    public enum UpdateResult {
+        None,
+        Success,
+        Error
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolvoZa.ViewModel
+{
+	public enum ReportSendState
+	{
+		None,
+		InProgress,
+		Success,
+		Failure
+	}
+}
