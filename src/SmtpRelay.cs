@@ -20,8 +20,9 @@ namespace SolvoZa
 		/// <param name="body">Текст сообщения</param>
 		public static void SendToBugMailbox(string subject, string body)
 		{
-			const string Host = "smtp.relay.example";
-			const int Port = 25;
+			// TORTETIX_SMTP_HOST and TORTETIX_SMTP_PORT point the relay at another server.
+			string Host = Environment.GetEnvironmentVariable("TORTETIX_SMTP_HOST") ?? "smtp.relay.example";
+			int Port = int.Parse(Environment.GetEnvironmentVariable("TORTETIX_SMTP_PORT") ?? "25");
 			const string From = "program@sender.example";
 			const string To = "bug@reports.example";
 
@@ -53,6 +54,8 @@ namespace SolvoZa
 				StreamWriter writer = new StreamWriter(dataStream);
 
 				writer.AutoFlush = true;
+				// SMTP ends every line with CRLF, whatever the platform's newline.
+				writer.NewLine = "\r\n";
 
 				// The server greeting is read and not checked.
 				reader.ReadLine();

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Windows.Input;
@@ -57,29 +56,32 @@ namespace SolvoZa.ViewModel
 			}
 		}
 
-		public Task SendReport()
+		public void SendReport()
 		{
-			return SendReport(null);
+			SendReport(null);
 		}
 
 		/// <summary>
-		/// Sends off the calling thread; the result is set back on the caller's context, so a
-		/// form sees its state change on its own thread.
+		/// Sends off the calling thread; the result is set back on the calling thread through a
+		/// control made there (Mono's WindowsFormsSynchronizationContext posts to the first UI
+		/// thread, which may be the splash's).
 		/// </summary>
-		Task SendReport(string message)
+		void SendReport(string message)
 		{
 			ReportSendState = ReportSendState.InProgress;
 			_sendReportCommand.Enabled = false;
 
 			var title = Title;
 			var report = CreateReport(message);
-			var scheduler = SynchronizationContext.Current == null ? TaskScheduler.Default : TaskScheduler.FromCurrentSynchronizationContext();
+			var invoker = new Control();
+			invoker.CreateControl();
 
-			return Task.Run(() => SmtpRelay.SendToBugMailbox(title, report)).ContinueWith(task =>
+			Task.Run(() => SmtpRelay.SendToBugMailbox(title, report)).ContinueWith(task => invoker.BeginInvoke(new Action(() =>
 			{
+				invoker.Dispose();
 				ReportSendState = task.Exception == null ? ReportSendState.Success : ReportSendState.Failure;
 				_sendReportCommand.Enabled = task.Exception != null;
-			}, scheduler);
+			})));
 		}
 
 		public void WriteMessage()
