@@ -38,7 +38,8 @@ namespace SolvoZa
 				if (IsHandleCreated)
 					BeginInvoke(new Action(RefreshUpdateState));
 			};
-			_vm.ImmediateUpdateRequested += (s, e) => Hide();
+			// Ends ShowDialog and hides the box; Hide alone does not end it under Mono.
+			_vm.ImmediateUpdateRequested += (s, e) => DialogResult = DialogResult.OK;
 
 			updateLinkLabel.LinkClicked += (s, e) => _vm.BeginUpdateStep();
 			copyButton.Click += (s, e) => _vm.Copy();
@@ -47,12 +48,18 @@ namespace SolvoZa
 				_vm.SelectedLogMessages.Clear();
 				_vm.SelectedLogMessages.AddRange(logListBox.SelectedItems.Cast<LogItem>());
 			};
+			// One line an entry: a log message is its time, a line break and its text.
+			logListBox.Format += (s, e) => e.Value = ((LogItem)e.ListItem).Message.Replace("\r\n", " ");
 			logListBox.KeyDown += (s, e) =>
 			{
 				if (e.Control && e.KeyCode == Keys.C)
 					_vm.CopyLogMessageCommand.Execute(null);
 			};
-			FormClosing += (s, e) => _vm.ResetService();
+			FormClosing += (s, e) =>
+			{
+				if (DialogResult != DialogResult.OK)
+					_vm.ResetService();
+			};
 		}
 
 		/// <summary>
@@ -152,14 +159,14 @@ namespace SolvoZa
 			this.infoTextBox.ReadOnly = true;
 			this.infoTextBox.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
 			this.infoTextBox.Size = new System.Drawing.Size(460, 150);
-			this.infoTextBox.TabIndex = 0;
+			this.infoTextBox.TabIndex = 1;
 			// 
 			// updateLinkLabel
 			// 
 			this.updateLinkLabel.AutoSize = true;
 			this.updateLinkLabel.Location = new System.Drawing.Point(12, 262);
 			this.updateLinkLabel.Name = "updateLinkLabel";
-			this.updateLinkLabel.TabIndex = 1;
+			this.updateLinkLabel.TabIndex = 0;
 			this.updateLinkLabel.TabStop = true;
 			this.updateLinkLabel.Text = "Check for updates";
 			// 
@@ -177,7 +184,7 @@ namespace SolvoZa
 			// 
 			// logListBox
 			// 
-			this.logListBox.DisplayMember = "Message";
+			this.logListBox.FormattingEnabled = true;
 			this.logListBox.Location = new System.Drawing.Point(12, 306);
 			this.logListBox.Name = "logListBox";
 			this.logListBox.SelectionMode = System.Windows.Forms.SelectionMode.MultiExtended;
