@@ -15,6 +15,8 @@ namespace SolvoZa.Update {
 
         // Entry point of the updater executable that UpdateService.ReplaceFiles writes.
         internal static void Main(string[] args) {
+            // Mono loads AssemblyInfo's Mono.Cecil field with the first log line, before Update registers this.
+            TorteTix.RegisterAssemblyResolve();
             Update(args.FirstOrDefault());
         }
 

@@ -13,6 +13,12 @@ namespace SolvoZa.Tests
 {
 	public class ExceptionReportTests
 	{
+		// As the program does before any of its forms, so Mono.Cecil loads from its resource.
+		public ExceptionReportTests()
+		{
+			TorteTix.RegisterAssemblyResolve();
+		}
+
 		/// <summary>
 		/// One SMTP session on 127.0.0.1 that answers MAIL FROM with the given reply.
 		/// </summary>
