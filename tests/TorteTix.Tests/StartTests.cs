@@ -76,11 +76,32 @@ namespace SolvoZa.Tests
 			Assert.True(SplashWatchForm.SplashClosed);
 		}
 
+		public static Stream SuppliedStream = new MemoryStream();
+
+		public static void SupplyStream(object sender, EventArgs e)
+		{
+			e.GetType().GetProperty("Stream").SetValue(e, SuppliedStream);
+		}
+
+		[Fact]
+		public void GetAssemblyStreamRaisesAssemblyStreamingForACopyLoadedFromBytes()
+		{
+			var copy = Assembly.Load(File.ReadAllBytes(typeof(TorteTix).Assembly.Location)).GetType("SolvoZa.TorteTix");
+			var getAssemblyStream = copy.GetMethod("GetAssemblyStream", BindingFlags.Static | BindingFlags.NonPublic);
+			var assemblyStreaming = copy.GetEvent("AssemblyStreaming");
+
+			var error = Assert.Throws<TargetInvocationException>(() => getAssemblyStream.Invoke(null, null));
+			Assert.IsType<InvalidOperationException>(error.InnerException);
+
+			assemblyStreaming.AddEventHandler(null, Delegate.CreateDelegate(assemblyStreaming.EventHandlerType, GetType().GetMethod(nameof(SupplyStream))));
+			Assert.Same(SuppliedStream, getAssemblyStream.Invoke(null, null));
+		}
+
 		[Fact]
 		public void RegisterAssemblyResolveLoadsCecilFromItsResourceForItsExactNameOnly()
 		{
 			const string cecilName = "Mono.Cecil, Version=0.9.6.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
-			Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mono.Cecil.dll")));
+			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "Mono.Cecil.dll")));
 
 			TorteTix.RegisterAssemblyResolve();
 

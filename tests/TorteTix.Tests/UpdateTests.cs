@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using SolvoZa.Properties;
 using SolvoZa.Update;
 using Xunit;
@@ -152,6 +153,12 @@ namespace SolvoZa.Tests
 			public void Dispose() => _listener.Close();
 		}
 
+		static void ResetUpdateService()
+		{
+			// No other test may see a completed download: the about box would apply it at exit.
+			typeof(UpdateService).GetProperty("State").SetValue(null, UpdateServiceState.Default);
+		}
+
 		static UpdateServiceState Check(string productName)
 		{
 			TorteTix.UseUpdateService(productName);
@@ -183,8 +190,42 @@ namespace SolvoZa.Tests
 				UpdateService.Reset();
 				Assert.Equal(UpdateServiceState.DownloadCompletePortable, UpdateService.State);
 			}
-			// No other test may see a completed download: the about box would apply it at exit.
-			typeof(UpdateService).GetProperty("State").SetValue(null, UpdateServiceState.Default);
+			ResetUpdateService();
+		}
+
+		[Fact]
+		public void AnInstalledProgramsAboutBoxDownloadsTheMsiAndItsSecondClickRunsMsiexec()
+		{
+			string stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), "../../../../../stubs"));
+			Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+			string log = Path.Combine(NewFolder(), "msiexec.log");
+			Environment.SetEnvironmentVariable("MSIEXEC_LOG", log);
+			string msi = "Newer" + Guid.NewGuid().ToString("N") + ".msi";
+
+			using (var server = new UpdateServer())
+			{
+				server.Files["/Installed/update.xml"] = $"<update version=\"999.0\" zip=\"newer.zip\" msi=\"{msi}\"/>";
+				server.Files["/Installed/" + msi] = "msi";
+				TorteTix.UseUpdateService("Installed", Guid.NewGuid().ToString());
+				var click = typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+				int clicks = 0;
+
+				Ui.Poll(() =>
+				{
+					var box = Application.OpenForms.OfType<AboutBox>().FirstOrDefault(x => x.Visible);
+					if (box == null || clicks == 1 && Ui.Find<Label>(box, "updateStateLabel").Text != Localization.UpdateServiceStateDownloadCompleteInstalled)
+						return false;
+					var link = Ui.Find<LinkLabel>(box, "updateLinkLabel");
+					click.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+					return ++clicks == 2;
+				});
+				TorteTix.ShowAboutBox();
+			}
+			ResetUpdateService();
+
+			for (int i = 0; i < 100 && !File.Exists(log); i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal("/i " + Path.Combine(Path.GetTempPath(), msi), File.ReadAllText(log).Trim());
 		}
 	}
 }
