@@ -74,7 +74,7 @@ namespace SolvoZa
 				versionLabel.Text = _vm.VersionText;
 				copyrightLabel.Text = _vm.Copyright;
 				companyLabel.Text = _vm.Company;
-				infoTextBox.Text = string.Join("\r\n", _vm.LicensesTitle, _vm.LicenseInfo, "", _vm.AssembliesTitle, _vm.AssembliesList);
+				infoTextBox.Text = _vm.LicensesAndComponents;
 				updateLogLabel.Text = _vm.UpdateLogTitle;
 				copyButton.Text = _vm.CopyTitle;
 				RefreshUpdateState();

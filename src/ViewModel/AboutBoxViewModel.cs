@@ -15,11 +15,7 @@ namespace SolvoZa.ViewModel
 		public AboutBoxViewModel()
 		{
 			CopyLogMessageCommand = new Command(CopyLogMessages);
-			UpdateService.StateChanged += (s, e) =>
-			{
-				OnPropertyChanged(nameof(UpdateStateText));
-				OnPropertyChanged(nameof(UpdateRequest));
-			};
+			UpdateService.StateChanged += (s, e) => OnPropertyChanged(nameof(UpdateStateText));
 		}
 
 		public event EventHandler ImmediateUpdateRequested;
@@ -29,18 +25,16 @@ namespace SolvoZa.ViewModel
 		public string VersionText => string.Format(Localization.AboutWindowTitle, AssemblyInfo.Version, AssemblyInfo.DateTime);
 		public string Copyright => AssemblyInfo.Copyright;
 		public string Company => AssemblyInfo.Company;
-		public string LicensesTitle => Localization.AboutWindowLicensesTitle;
-		public string LicenseInfo => TorteTix.LicenseInfo;
-		public string AssembliesTitle => Localization.AboutWindowAssembliesTitle;
-		public string AssembliesList => AssemblyInfo.AssembliesList;
 		public string UpdateLogTitle => Localization.AboutWindowUpdateLogTitle;
 		public string CopyTitle => Localization.AboutWindowCopyTitle;
 		public string UpdateStateText => UpdateService.StateText;
 
+		public string LicensesAndComponents => string.Join("\r\n", Localization.AboutWindowLicensesTitle, TorteTix.LicenseInfo, "", Localization.AboutWindowAssembliesTitle, AssemblyInfo.AssembliesList);
+
 		/// <summary>
 		/// The version, licence and components, as the copy button puts them on the clipboard.
 		/// </summary>
-		public string CopyText => string.Join("\r\n", Product, VersionText, Copyright, "", LicensesTitle, LicenseInfo, "", AssembliesTitle, AssembliesList);
+		public string CopyText => string.Join("\r\n", Product, VersionText, Copyright, "", LicensesAndComponents);
 
 		public List<LogItem> LogItems => UpdateLog.ReadMessages().Select((message, index) => new LogItem(index, message)).ToList();
 
