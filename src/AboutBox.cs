@@ -69,6 +69,8 @@ namespace SolvoZa
 		{
 			if (Visible)
 			{
+				// Mono keeps the last showing's DialogResult, which would request its update again.
+				DialogResult = DialogResult.None;
 				Text = _vm.Title;
 				productLabel.Text = _vm.Product;
 				versionLabel.Text = _vm.VersionText;

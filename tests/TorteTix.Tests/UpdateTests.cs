@@ -222,8 +222,19 @@ namespace SolvoZa.Tests
 				TorteTix.ShowAboutBox();
 			}
 			ResetUpdateService();
+			// Shown again and closed, the box requests no second reinstall.
+			AboutBox shown = null;
+			Ui.Poll(() =>
+			{
+				shown = Application.OpenForms.OfType<AboutBox>().FirstOrDefault(x => x.Visible);
+				shown?.Close();
+				return shown != null;
+			});
+			TorteTix.ShowAboutBox();
+			Assert.Equal(UpdateRequest.None, shown.UpdateRequest);
 
-			for (int i = 0; i < 100 && !File.Exists(log); i++)
+			// The shell makes the file before it writes the line.
+			for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).EndsWith("\n")); i++)
 				System.Threading.Thread.Sleep(100);
 			Assert.Equal("/i " + Path.Combine(Path.GetTempPath(), msi), File.ReadAllText(log).Trim());
 		}
