@@ -9,7 +9,7 @@ namespace SolvoZa
 	{
 		public bool Equals(AssemblyDescription x, AssemblyDescription y)
 		{
-			return x.FullName.GetHashCode() == y.FullName.GetHashCode();
+			return x.FullName == y.FullName;
 		}
 
 		public int GetHashCode(AssemblyDescription obj)

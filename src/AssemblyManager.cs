@@ -24,7 +24,7 @@ namespace SolvoZa {
             get {
                 // Libraries loaded from the global assembly cache are skipped, leaving the
                 // application's own ones.
-                var firstDescriptions = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.GlobalAssemblyCache).Select(x => new AssemblyDescription(x)).ToArray();
+                var firstDescriptions = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.GlobalAssemblyCache && !x.IsDynamic).Select(x => new AssemblyDescription(x)).ToArray();
 
                 // Second pass: for each loaded library, read its references and keep only those
                 // that match a file found under the install folder by full name, so framework

@@ -139,7 +139,7 @@ namespace SolvoZa
 			this.tableLayoutPanel.Controls.Add(this.subheaderLabel, 2, 3);
 			this.tableLayoutPanel.Controls.Add(this.sadSmileLabel, 1, 1);
 			this.tableLayoutPanel.Controls.Add(this.headerLabel, 2, 1);
-			this.tableLayoutPanel.Controls.Add(this.sendReportLabel, 2, 7);
+			this.tableLayoutPanel.Controls.Add(this.sendReportLabel, 3, 7);
 			this.tableLayoutPanel.Controls.Add(this.sendReportButton, 1, 7);
 			this.tableLayoutPanel.Controls.Add(this.writeMessageLabel, 3, 10);
 			this.tableLayoutPanel.Controls.Add(this.writeMessageButton, 1, 10);

@@ -31,13 +31,13 @@ namespace SolvoZa
 			const string DataFormat =
 "Received: from localhost ([127.0.0.1]) by \r\n" +
 "          localhost (SolvoZa.SmtpRelay) \r\n" +
-"          with SMTP id {4}; {5} -0300\r\n" +
+"          with SMTP id {4}; {5} +0000\r\n" +
 "MIME-Version: 1.0\r\n" +
 "From: {0}\r\n" +
 "To: {1}\r\n" +
-"Date: {6} +0300\r\n" +
+"Date: {6} +0000\r\n" +
 "Subject: {2}\r\n" +
-"Content-Type: text/plain; text/plain; charset=utf-8\r\n" +
+"Content-Type: text/plain; charset=utf-8\r\n" +
 "Content-Transfer-Encoding: base64\r\n" +
 "X-Server: SolvoZa.SmtpRelay\r\n" +
 "\r\n" +
@@ -103,8 +103,8 @@ namespace SolvoZa
 
 			string ToDataString()
 			{
-				string rfc2821Date = DateTime.Now.ToString("ddd, dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
-				string shortRfc2832Date = DateTime.Now.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+				string rfc2821Date = DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+				string shortRfc2832Date = DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 				string id = CreateId();
 				// In RFC 2821, Section 4.1.1.4 BNF for DATA timestamp is
 				// <sp> ["at" <sp> tiem]

@@ -292,7 +292,8 @@ namespace SolvoZa
 			}
 			else if (request == UpdateRequest.Delayed)
 			{
-				// A delayed update runs only when the process exits.
+				// A delayed update runs only when the process exits, once however often it is chosen.
+				AppDomain.CurrentDomain.ProcessExit -= StartUpdateDelayed;
 				AppDomain.CurrentDomain.ProcessExit += StartUpdateDelayed;
 			}
 		}

@@ -191,6 +191,9 @@ namespace SolvoZa.Update {
         }
 
         static void SerializeUpdateResult(UpdateResult result) {
+            // Details that failed to read name no program to record the result for; the log says why.
+            if (_details == null) return;
+
             string path = PathManager.GetUpdateResultPath(_details.ExecutablePath);
 
             try {
@@ -242,6 +245,7 @@ namespace SolvoZa.Update {
                 }
                 catch {
                     UpdateLog.LogMessage(string.Format(Localization.UpdaterFileDeletionErrorFormat, file.Substring(directory.Length + 1)));
+                    _deletedFiles = deletedFiles.ToArray(); // so Restore brings back the files already deleted
                     throw;
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using SolvoZa.Update;
 using SolvoZa.ViewModel;
@@ -19,6 +20,8 @@ namespace SolvoZa.Tests
 		public void ShowAboutBoxShowsVersionLicenceComponentsAndTheUpdateLog()
 		{
 			PathManager.DetailsAndLogFileName = "AboutBoxTest" + Guid.NewGuid().ToString("N");
+			// An assembly made at run time has no file to read.
+			AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Dynamic"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
 			UpdateLog.LogMessage("first");
 			UpdateLog.LogMessage("second");
 			TorteTix.LicenseInfo = "Licensed to the tests";
@@ -41,6 +44,7 @@ namespace SolvoZa.Tests
 			Assert.Contains("Licenses:\r\nLicensed to the tests", info);
 			Assert.Contains("Mono.Cecil (0.9.6.0, Copyright © 2008 - 2015 Jb Evain)", info);
 			Assert.Equal("second|first", log);
+			Assert.Contains("Mono.Cecil (0.9.6.0, Copyright © 2008 - 2015 Jb Evain)", AssemblyManager.AssembliesList);
 		}
 
 		[Fact]

@@ -52,7 +52,7 @@ namespace SolvoZa.Tests
 				ExecutablePath = executable,
 				ProcessId = processId,
 				UpdateFilePath = updateFilePath,
-				Files = Directory.GetFiles(Path.GetDirectoryName(executable)),
+				Files = Directory.GetFiles(Path.GetDirectoryName(executable)).OrderBy(x => x).ToArray(),
 				OldVersion = "1.0.0.0"
 			});
 
@@ -76,14 +76,38 @@ namespace SolvoZa.Tests
 			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(executable), "old.txt")));
 		}
 
+		static void Chattr(string change, string path)
+		{
+			var chattr = Process.Start("chattr", change + " \"" + path + "\"");
+			chattr.WaitForExit();
+			Assert.Equal(0, chattr.ExitCode);
+		}
+
 		[Fact]
-		public void AZipThatFailsToUnpackRestoresTheOldFilesAndWritesError()
+		public void AFailedUpdateRestoresTheOldFilesAndWritesError()
 		{
 			string executable = NewApplication();
 			string zip = Path.Combine(NewFolder(), "update.zip");
 			File.WriteAllText(zip, "not a zip");
 
 			Assert.Equal(UpdateResult.Error, Update(executable, zip));
+
+			Assert.Equal("old", File.ReadAllText(executable));
+			Assert.Equal("old", File.ReadAllText(Path.Combine(Path.GetDirectoryName(executable), "old.txt")));
+
+			// The last file cannot be deleted, as a locked file can't on Windows: the ones deleted before it come back.
+			executable = NewApplication();
+			string locked = Path.Combine(Path.GetDirectoryName(executable), "z.txt");
+			File.WriteAllText(locked, "old");
+			Chattr("+i", locked);
+			try
+			{
+				Assert.Equal(UpdateResult.Error, Update(executable, zip));
+			}
+			finally
+			{
+				Chattr("-i", locked);
+			}
 
 			Assert.Equal("old", File.ReadAllText(executable));
 			Assert.Equal("old", File.ReadAllText(Path.Combine(Path.GetDirectoryName(executable), "old.txt")));
@@ -112,6 +136,16 @@ namespace SolvoZa.Tests
 			Process.Start(updater, "\"" + detailsPath + "\"").WaitForExit();
 
 			Assert.Equal(UpdateResult.Error, UpdateDetailsSerializer.Deserialize(PathManager.GetUpdateResultPath(executable)).Result);
+
+			// Details that can't be read: the updater logs why and ends without a crash.
+			string unreadable = Path.Combine(NewFolder(), "Unreadable" + Guid.NewGuid().ToString("N") + ".xml");
+			File.WriteAllText(unreadable, "not xml");
+			var process = Process.Start(updater, "\"" + unreadable + "\"");
+			process.WaitForExit();
+
+			Assert.Equal(0, process.ExitCode);
+			PathManager.DetailsAndLogFileName = Path.GetFileNameWithoutExtension(unreadable);
+			Assert.Contains(UpdateLog.ReadMessages(), x => x.Contains(Localization.UpdaterFailedToParseDetails));
 		}
 
 		/// <summary>
