@@ -24,12 +24,12 @@ namespace SolvoZa {
             get {
                 // Libraries loaded from the global assembly cache are skipped, leaving the
                 // application's own ones.
-                var firstDescriptions = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.GlobalAssemblyCache && !x.IsDynamic).Select(x => new AssemblyDescription(x)).ToArray();
+                var loadedDescriptions = AppDomain.CurrentDomain.GetAssemblies().Where(x => !x.GlobalAssemblyCache && !x.IsDynamic).Select(x => new AssemblyDescription(x)).ToArray();
 
                 // Second pass: for each loaded library, read its references and keep only those
                 // that match a file found under the install folder by full name, so framework
                 // references not shipped there are left out.
-                var secondDefinitions = firstDescriptions.Select(x => GetAssemblyDefinition(x.Location)).
+                var referencedDescriptions = loadedDescriptions.Select(x => GetAssemblyDefinition(x.Location)).
                                                           Where(x => x != null).
                                                           SelectMany(x => x.MainModule.AssemblyReferences).
                                                           Where(x => x != null).
@@ -39,8 +39,8 @@ namespace SolvoZa {
                                                           ToArray();
 
                 var result = new List<AssemblyDescription>();
-                result.AddRange(firstDescriptions);
-                result.AddRange(secondDefinitions);
+                result.AddRange(loadedDescriptions);
+                result.AddRange(referencedDescriptions);
                 // A library that is both loaded and referenced appears in both lists; the comparer
                 // collapses such pairs so each is listed once.
                 return result.Distinct(new AssemblyDescriptionEqualityComparer()).ToArray();

@@ -21,8 +21,8 @@ namespace SolvoZa
 		public static void SendToBugMailbox(string subject, string body)
 		{
 			// TORTETIX_SMTP_HOST and TORTETIX_SMTP_PORT point the relay at another server.
-			string Host = Environment.GetEnvironmentVariable("TORTETIX_SMTP_HOST") ?? "smtp.relay.example";
-			int Port = int.Parse(Environment.GetEnvironmentVariable("TORTETIX_SMTP_PORT") ?? "25");
+			string host = Environment.GetEnvironmentVariable("TORTETIX_SMTP_HOST") ?? "smtp.relay.example";
+			int port = int.Parse(Environment.GetEnvironmentVariable("TORTETIX_SMTP_PORT") ?? "25");
 			const string From = "program@sender.example";
 			const string To = "bug@reports.example";
 
@@ -47,7 +47,7 @@ namespace SolvoZa
 
 			using (TcpClient smtpClient = new TcpClient())
 			{
-				smtpClient.Connect(Host, Port);
+				smtpClient.Connect(host, port);
 				NetworkStream dataStream = smtpClient.GetStream();
 
 				StreamReader reader = new StreamReader(dataStream);
@@ -104,7 +104,7 @@ namespace SolvoZa
 			string ToDataString()
 			{
 				string rfc2821Date = DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
-				string shortRfc2832Date = DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+				string shortRfc2822Date = DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 				string id = CreateId();
 				// In RFC 2821, Section 4.1.1.4 BNF for DATA timestamp is
 				// <sp> ["at" <sp> tiem]
@@ -112,7 +112,7 @@ namespace SolvoZa
 				// <sp> time
 				// so follow Microsoft and omit this optional part
 
-				return string.Format(DataFormat, From, To, ToUTF8Base64Header(subject), ToUTF8Base64(body), id, rfc2821Date, shortRfc2832Date);
+				return string.Format(DataFormat, From, To, ToUTF8Base64Header(subject), ToUTF8Base64(body), id, rfc2821Date, shortRfc2822Date);
 			}
 		}
 
@@ -142,7 +142,7 @@ namespace SolvoZa
 		private static string CreateId()
 		{
 			var random = new Random();
-			var row = "";
+			var id = "";
 
 			var symbolIndex = 0;
 
@@ -150,10 +150,10 @@ namespace SolvoZa
 			for (var i = 0; i < 8; i++)
 			{
 				symbolIndex = random.Next(0, IdSymbols.Length);
-				row += IdSymbols[symbolIndex];
+				id += IdSymbols[symbolIndex];
 			}
 
-			return row;
+			return id;
 		}
 
 		#region Поля

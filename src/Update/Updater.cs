@@ -137,7 +137,7 @@ namespace SolvoZa.Update {
             _backupDirectory = CreateBackup(applicationDirectoryPath, _details.Files);
             _deletedFiles = DeleteFiles(applicationDirectoryPath, _details.Files);
             UnpackFiles(_details.UpdateFilePath, _updateUnpackDirectory);
-            CopyUpackedFiles(applicationDirectoryPath);
+            CopyUnpackedFiles(applicationDirectoryPath);
 
             UpdateLog.LogMessage(Localization.UpdaterUpdateComplete);
             _backupNoLongerNeeded = true;
@@ -266,7 +266,7 @@ namespace SolvoZa.Update {
             UpdateLog.LogMessage(string.Format(Localization.UpdaterNewVersionUnpackedFormat, _updateUnpackDirectory));
         }
 
-        static void CopyUpackedFiles(string destination) {
+        static void CopyUnpackedFiles(string destination) {
             UpdateLog.LogMessage(Localization.UpdaterCopyingNewVersion);
 
             var allFiles = Directory.GetFiles(_updateUnpackDirectory, "*", SearchOption.AllDirectories);

@@ -6,9 +6,9 @@ namespace SolvoZa.ViewModel
 	public class BaseViewModel : System.ComponentModel.INotifyPropertyChanged
 	{
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-		protected virtual void OnPropertyChanged(string value)
+		protected virtual void OnPropertyChanged(string propertyName)
 		{
-			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(value));
+			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
 		}
 
 		/// <summary>
