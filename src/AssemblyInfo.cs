@@ -142,7 +142,7 @@ namespace SolvoZa
 				}
 
 				DateTime result = new DateTime(1970, 1, 1);
-				result = result.AddTicks(header.TimeDateStamp * 10000000L);
+				result = result.AddTicks(header.TimeDateStamp * TimeSpan.TicksPerSecond);
 
 				return result.ToLocalTime();
 			}
@@ -169,7 +169,7 @@ namespace SolvoZa
 					.Where(x => !string.IsNullOrEmpty(x.Location))
 					.Select(x => GetAssemblyDefinition(x.Location))
 					.Where(x => x != null)
-					.SelectMany(x => x?.MainModule.AssemblyReferences)
+					.SelectMany(x => x.MainModule.AssemblyReferences)
 					.Where(x => x != null)
 					.Select(x => _assemblyDefinitions.FirstOrDefault(y => y.FullName == x.FullName))
 					.Where(x => x != null)

@@ -66,8 +66,7 @@ namespace SolvoZa {
         /// </summary>
         static AssemblyDefinition GetAssemblyDefinition(string location) {
             try {
-                var result = AssemblyDefinition.ReadAssembly(location);
-                return result;
+                return AssemblyDefinition.ReadAssembly(location);
             }
             catch {
                 return null;

@@ -130,9 +130,7 @@ namespace SolvoZa
 			var bytes = Encoding.UTF8.GetBytes(s);
 			// InsertLineBreaks wraps the output every 76 characters, which keeps body lines short
 			// enough for SMTP.
-			var base64 = Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
-
-			return base64;
+			return Convert.ToBase64String(bytes, Base64FormattingOptions.InsertLineBreaks);
 		}
 
 		/// <summary>

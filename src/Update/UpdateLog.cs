@@ -36,7 +36,7 @@ namespace SolvoZa.Update {
         }
 
         static void Log(string path, string message) {
-            var timedMessage = string.Format("{0}\r\n{1}\r\n\r\n", DateTime.Now.ToString("dd.MM.yyy HH:mm:ss"), message);
+            var timedMessage = string.Format("{0}\r\n{1}\r\n\r\n", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"), message);
 
             if (!Directory.Exists(Path.GetDirectoryName(path)))
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
